@@ -10,20 +10,19 @@ namespace Telmero.TPLink.PowerController
     /// </summary>
     public class TPLinkPowerBank : IPowerBank, IDisposable
     {
+        /// <param name="isOnline">Whether the device reported the outlet; every outlet in a reply is.</param>
         public TPLinkPowerBank(uint number, string alias, bool isOn, string id, bool isOnline)
         {
             Number = number;
             Name = alias;
             IsOn = isOn;
             Id = id;
-            IsOnline = isOnline;
         }
 
         public uint Number { get; }
         public string Name { get; }
         public string Id { get; }
         public bool IsOn { get; private set; }
-        public bool IsOnline { get; }
 
         public event EventHandler<ValueEventArgs<bool>> IsOnChanged;
         public event EventHandler<ValueEventArgs<double>> PowerChanged;

@@ -50,15 +50,15 @@ namespace Crestron.RAD.Common.BasicDriver
         }
 
         public BaseRootObject DriverData { get; }
-        public byte Id { get; protected set; }
+        public byte Id { get; }
         public bool Connected { get; protected set; }
         public bool EnableLogging { get; set; }
         public bool EnableRxDebug { get; set; }
         public bool EnableTxDebug { get; set; }
 
         protected bool InternalEnableLogging => EnableLogging;
-        protected Action<string> InternalCustomLogger { get; set; }
-        protected bool InternalEnableStackTrace { get; set; }
+        protected Action<string> InternalCustomLogger { get; }
+        protected bool InternalEnableStackTrace { get; }
         protected ATransportDriver ConnectionTransport { get; set; }
         protected ABaseDriverProtocol DeviceProtocol { get; set; }
 
