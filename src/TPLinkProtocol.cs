@@ -338,9 +338,8 @@ namespace Telmero.TPLink.PowerController
 
             if (listChanged == true)
             {
-                // Holds only the children added in this pass, so outlets found in an earlier reply
-                // drop out of Outlets.
-                Outlets = ImmutableArray.Create(newList);
+                // The children added in this pass join the outlets found in earlier replies.
+                Outlets = ImmutableArray.Create(Outlets.Concat(newList).ToList());
                 OutletsChanged?.Invoke(this, new EventArgs());
             }
         }

@@ -25,6 +25,10 @@ namespace Telmero.TPLink.PowerController.Tests
             Assert.Equal(new uint[] { 1, 2 }, banks.Select(b => b.Number));
             Assert.Equal(new[] { "Lamp", "Fan" }, banks.Select(b => b.Name));
             Assert.Equal(new[] { true, false }, banks.Select(b => b.IsOn));
+
+            // A later reply with one new child keeps the known banks.
+            host.Reply(Strip.Replace("}]", "},{\"id\":\"S02\",\"state\":0,\"alias\":\"Heater\"}]"));
+            Assert.Equal(new[] { "Lamp", "Fan", "Heater" }, host.GetPowerBanks().Select(b => b.Name));
         }
 
         [Fact]
