@@ -308,9 +308,10 @@ namespace Telmero.TPLink.PowerController
                     if (exOutlet == null)
                     {
                         PrintLog($"Protocol > ProcessSingleOutlet > outlet is null");
-                        // Returns and skips the remaining children and the list update, not only
-                        // this one child.
-                        return;
+                        // Skips only this child, keeping its number, so the children added in this
+                        // pass still reach Outlets.
+                        ++outletId;
+                        continue;
 
                     }
 
