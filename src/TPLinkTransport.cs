@@ -135,13 +135,11 @@ namespace Telmero.TPLink.PowerController
         {
 
             PrintLog("Transport Start");
-            if (_tcpClient == null)
-            {
-                // The client is created once and reused across Start calls. The 1024 sets its
-                // receive buffer size.
-                _tcpClient = new TCPClient(_host.ToString(), _port, 1024);
+            // Each Start replaces the client with a new one, because Stop disposes it. The 1024
+            // sets its receive buffer size.
+            _tcpClient?.Dispose();
+            _tcpClient = new TCPClient(_host.ToString(), _port, 1024);
 
-            }
             var _response = _tcpClient.ConnectToServer();
             if (_response != SocketErrorCodes.SOCKET_OK)
             {
@@ -157,8 +155,8 @@ namespace Telmero.TPLink.PowerController
             PrintLog("Transport > Stop");
             try
             {
-                // The disposed client is not set to null, so a later Start reuses the same
-                // instance.
+                // The disposed client stays until the next Start replaces it, so commands sent
+                // meanwhile fail to connect.
                 _tcpClient?.Dispose();
 
                 if (_commands.Count > 0)

@@ -30,6 +30,12 @@ namespace Telmero.TPLink.PowerController.Tests
             Assert.True(Host.Until(() => _host.IsReady));
             Assert.True(_host.Connected);
             Assert.Equal(new uint[] { 1, 2, 3 }, _host.GetPowerBanks().Select(b => b.Number));
+
+            // Connecting again after a disconnect reaches the device again.
+            _host.Disconnect();
+            var requests = _device.Requests;
+            _host.Connect();
+            Assert.True(Host.Until(() => _device.Requests > requests));
         }
 
         [Fact]

@@ -1,5 +1,5 @@
 // Stand-in for the Crestron SDK's TCP client (Crestron.SimplSharp.CrestronSockets), over real .NET sockets:
-// each connect opens a new socket, and the callbacks run on the thread pool.
+// each connect opens a new socket, and the callbacks run on the thread pool. A disposed client connects no more.
 using System;
 using System.Net.Sockets;
 using System.Threading.Tasks;
@@ -20,6 +20,7 @@ namespace Crestron.SimplSharp.CrestronSockets
         private readonly int _port;
         private volatile Socket _socket;
         private SocketStatus _status = SocketStatus.SOCKET_STATUS_NO_CONNECT;
+        private bool _disposed;
 
         public TCPClient(string addressToConnectTo, int portNumber, int bufferSize)
         {
@@ -35,6 +36,8 @@ namespace Crestron.SimplSharp.CrestronSockets
         public SocketErrorCodes ConnectToServer()
         {
             Close();
+            if (_disposed)
+                return SocketErrorCodes.SOCKET_CONNECT_FAILED;
             var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
             try
             {
@@ -112,7 +115,11 @@ namespace Crestron.SimplSharp.CrestronSockets
             return SocketErrorCodes.SOCKET_OK;
         }
 
-        public void Dispose() => Close();
+        public void Dispose()
+        {
+            _disposed = true;
+            Close();
+        }
 
         private void Close()
         {
