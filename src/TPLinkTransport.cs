@@ -62,11 +62,12 @@ namespace Telmero.TPLink.PowerController
             {
                 PrintLog("Connecting");
                 // The dequeue happens in ConnectCallback only after a successful connect. If the
-                // connect fails, the command stays queued.
+                // connect fails, the queue is dropped, so the next command connects again.
                 var _res = _tcpClient.ConnectToServerAsync(ConnectCallback);
                 if (_res != SocketErrorCodes.SOCKET_OK)
                 {
                     PrintLog("Connect Error: {0}", _res);
+                    _commands.Clear();
                     return;
                 }
 
@@ -83,6 +84,7 @@ namespace Telmero.TPLink.PowerController
             if (_stat != SocketStatus.SOCKET_STATUS_CONNECTED)
             {
                 PrintLog("ConnectCallback Error: {0}", _stat);
+                _commands.Clear();
                 return;
             }
             SendMethod(_commands.Dequeue());

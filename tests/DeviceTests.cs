@@ -39,6 +39,21 @@ namespace Telmero.TPLink.PowerController.Tests
         }
 
         [Fact]
+        public void CommandsGoOutOnceTheDeviceAnswersAfterAFailedConnect()
+        {
+            var absent = new SmartPlug(0, 3);
+            absent.Dispose();
+            using var host = new Host(absent.Port);
+            host.Connect();
+            Thread.Sleep(500);
+
+            using var device = new SmartPlug(absent.Port, 3);
+            host.SetUserAttribute("pollInterval", (ushort)1);
+
+            Assert.True(Host.Until(() => host.IsReady));
+        }
+
+        [Fact]
         public void SwitchingBankTwoOnSwitchesOnlyTheSecondOutlet()
         {
             Assert.True(Host.Until(() => _host.IsReady));
