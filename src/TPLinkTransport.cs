@@ -58,6 +58,9 @@ namespace Telmero.TPLink.PowerController
                 _tcpClient.DisconnectFromServer();
                 return;
             }
+            // With nothing queued, a link the plug has closed is not opened again.
+            if (_commands.Count == 0)
+                return;
             if (_tcpClient.ClientStatus != SocketStatus.SOCKET_STATUS_CONNECTED)
             {
                 PrintLog("Connecting");
