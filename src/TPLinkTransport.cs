@@ -108,6 +108,8 @@ namespace Telmero.TPLink.PowerController
             catch (Exception e)
             {
                 PrintLog("SEND_ERR: {0}", e.Message);
+                // No reply follows a failed send, so the queue is dropped for the next command.
+                _commands.Clear();
             }
         }
 
