@@ -51,10 +51,6 @@ namespace Telmero.TPLink.PowerController
 
         #region Constructors
 
-        static TPLinkProtocol()
-        {
-        }
-
         public TPLinkProtocol(ISerialTransport transport, byte id)
             : base(transport, id)
         {
