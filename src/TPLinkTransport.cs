@@ -145,7 +145,7 @@ namespace Telmero.TPLink.PowerController
             // Each Start replaces the client with a new one, because Stop disposes it. The 1024
             // sets its receive buffer size.
             _tcpClient?.Dispose();
-            _tcpClient = new TCPClient(_host.ToString(), _port, 1024);
+            _tcpClient = new TCPClient(_host, _port, 1024);
 
             var _response = _tcpClient.ConnectToServer();
             if (_response != SocketErrorCodes.SOCKET_OK)
