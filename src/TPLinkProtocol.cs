@@ -117,8 +117,7 @@ namespace Telmero.TPLink.PowerController
                 _pollTimer?.Stop();
                 return;
             }
-            string sendMethod = "{\"system\":{\"get_sysinfo\":{}}}";
-            SendCommand(sendMethod, new object[0]);
+            SendCommand("{\"system\":{\"get_sysinfo\":{}}}", new object[0]);
         }
 
         public void SendCommand(string command, object[] args)
