@@ -211,9 +211,9 @@ namespace Telmero.TPLink.PowerController
             // 0xD0.
             int key = 0xAB;
             List<byte> encrypted = new List<byte>();
-            foreach (byte num in input)
+            foreach (byte plainByte in input)
             {
-                key ^= num;
+                key ^= plainByte;
                 encrypted.Add((byte)key);
             }
 
@@ -239,12 +239,12 @@ namespace Telmero.TPLink.PowerController
             int key = 0xAB;
             List<byte> decrypted = new List<byte>();
 
-            foreach (byte num in bytes)
+            foreach (byte scrambledByte in bytes)
             {
-                decrypted.Add((byte)(key ^ num));
+                decrypted.Add((byte)(key ^ scrambledByte));
                 // The key for the next byte is the scrambled input byte, not the decoded one,
                 // which mirrors how Encrypt chains its keys.
-                key = num;
+                key = scrambledByte;
             }
 
             return decrypted.ToArray();
