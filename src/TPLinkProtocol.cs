@@ -268,12 +268,12 @@ namespace Telmero.TPLink.PowerController
 
             // Numbers follow the position in the children array, starting at 1, and are counted
             // for known outlets too; with a known first child, a new second child gets number 2.
-            uint outletId = 1;
+            uint outletNumber = 1;
             bool listChanged = false;
 
-            foreach (Newtonsoft.Json.Linq.JToken jObj in children_array)
+            foreach (Newtonsoft.Json.Linq.JToken child in children_array)
             {
-                Newtonsoft.Json.Linq.JObject outlet = jObj as Newtonsoft.Json.Linq.JObject;
+                Newtonsoft.Json.Linq.JObject outlet = child as Newtonsoft.Json.Linq.JObject;
                 
                 string multi_id = "";
                 if (outlet.TryGetValue("id", out Newtonsoft.Json.Linq.JToken idToken))
@@ -305,7 +305,7 @@ namespace Telmero.TPLink.PowerController
                         PrintLog($"Protocol > ProcessSingleOutlet > outlet is null");
                         // Skips only this child, keeping its number, so the children added in this
                         // pass still reach Outlets.
-                        ++outletId;
+                        ++outletNumber;
                         continue;
 
                     }
@@ -325,11 +325,11 @@ namespace Telmero.TPLink.PowerController
                 else
                 {
                     outletList.Add(multi_id);
-                    newList.Add(new TPLinkPowerBank(outletId, multi_alias, (multi_state == 1), multi_id, true));
+                    newList.Add(new TPLinkPowerBank(outletNumber, multi_alias, (multi_state == 1), multi_id, true));
                     
                     listChanged = true;
                 }
-                ++outletId;
+                ++outletNumber;
             }
 
             if (listChanged == true)
